@@ -228,9 +228,10 @@ namespace UnityEngine
                 if (c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) continue;
                 Vector3 to = c.transform.position - ray.origin;
                 float along = Vector3.Dot(to, ray.direction);
-                float aside2 = Vector3.Dot(to, to) - along * along;
+                float away2 = Vector3.Dot(to, to);
+                float aside2 = away2 - along * along;
                 float r2 = c.radius * c.radius;
-                if (Vector3.Dot(to, to) <= r2 || along < 0f || aside2 > r2) continue;
+                if (away2 <= r2 || along < 0f || aside2 > r2) continue;
                 float distance = along - (float)Math.Sqrt(r2 - aside2);
                 if (distance <= maxDistance) hits.Add(new RaycastHit { collider = c, distance = distance });
             }

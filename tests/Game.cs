@@ -109,9 +109,6 @@ namespace BarberAdjusted.Tests
             Can.TrySpraying();
         }
 
-        internal static AudioSource Warning(ClaySurgeonAI b) =>
-            Array.Find(UnityEngine.Object.FindObjectsOfType<AudioSource>(), a => a.transform.parent == b.transform);
-
         // The plug-in's side is made the singleton, and its player connects.
         internal static NetworkManager Start(ushort port, bool host, bool plugin)
         {
