@@ -680,18 +680,18 @@ namespace BarberAdjusted
                 Transform cam = local.gameplayCamera.transform;
                 Ray ray = new Ray(cam.position, cam.forward);
                 ClaySurgeonAI barber = null;
-                float barberDist2 = float.MaxValue;
+                float barberDist = float.MaxValue;
                 foreach (RaycastHit h in Physics.RaycastAll(ray, 7f, ~0, QueryTriggerInteraction.Collide))
                 {
                     // Keeps the nearest Barber hit regardless of the order the hits come back in.
-                    if (h.distance >= barberDist2) continue;   // RaycastAll order is not guaranteed
+                    if (h.distance >= barberDist) continue;   // RaycastAll order is not guaranteed
                     var det = h.collider.GetComponent<EnemyAICollisionDetect>();
                     // Barber colliders usually carry EnemyAICollisionDetect pointing at the main
                     // script. Otherwise the parent chain is searched.
                     ClaySurgeonAI hb = det != null ? det.mainScript as ClaySurgeonAI : h.collider.GetComponentInParent<ClaySurgeonAI>();
                     if (hb == null || hb.isEnemyDead) continue;
                     barber = hb;
-                    barberDist2 = h.distance;
+                    barberDist = h.distance;
                 }
                 if (barber == null) return;
                 StartOfRound sor = StartOfRound.Instance;
@@ -699,7 +699,7 @@ namespace BarberAdjusted
                 {
                     // The blocking check stops 0.05 s short of the Barber so its own surface is
                     // not counted. Trigger volumes are ignored.
-                    foreach (RaycastHit h in Physics.RaycastAll(ray, barberDist2 - 0.05f, sor.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
+                    foreach (RaycastHit h in Physics.RaycastAll(ray, barberDist - 0.05f, sor.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
                     {
                         // The player's own colliders and any Barber part along the ray do not
                         // count as walls.
