@@ -48,10 +48,10 @@ namespace BarberAdjusted
         private static float Move => hasHost ? hMove : MoveThreshold.Value;
         private static bool Paint => hasHost ? hPaint : PaintEnabled.Value;
         /// <summary>
-        /// The 0.1 floor keeps the division in HostAddSpray finite. At 0.1, a single spray tick
-        /// paints fully.
+        /// The SprayTick floor keeps the division in HostAddSpray finite. At that floor, a single
+        /// spray tick paints fully.
         /// </summary>
-        private static float ToFull => Mathf.Max(0.1f, hasHost ? hToFull : PaintSecondsToFull.Value);
+        private static float ToFull => Mathf.Max(SprayTick, hasHost ? hToFull : PaintSecondsToFull.Value);
         /// <summary>
         /// The 1 s floor keeps full paint visible for at least one second.
         /// </summary>
