@@ -577,8 +577,7 @@ namespace BarberAdjusted
             {
                 using var w = new FastBufferWriter(4, Allocator.Temp);
                 // The request carries a dummy int. OnSettingsRequest reads nothing from it.
-                int empty = 0;
-                w.WriteValueSafe(in empty);
+                w.WriteValueSafe(0);
                 cmm.SendNamedMessage(SettingsRequestMsg, NetworkManager.ServerClientId, w, NetworkDelivery.Reliable);
             }
         }
@@ -590,12 +589,12 @@ namespace BarberAdjusted
             using var w = new FastBufferWriter(64, Allocator.Temp);
             // The write order here (bool, float, float, bool, float, float) must match the read
             // order in OnSettings exactly. The reader has no field names.
-            bool b = SafeWhenStill.Value; w.WriteValueSafe(in b);
-            float f = DangerGrace.Value; w.WriteValueSafe(in f);
-            f = MoveThreshold.Value; w.WriteValueSafe(in f);
-            b = PaintEnabled.Value; w.WriteValueSafe(in b);
-            f = PaintSecondsToFull.Value; w.WriteValueSafe(in f);
-            f = PaintVisibleSeconds.Value; w.WriteValueSafe(in f);
+            w.WriteValueSafe(SafeWhenStill.Value);
+            w.WriteValueSafe(DangerGrace.Value);
+            w.WriteValueSafe(MoveThreshold.Value);
+            w.WriteValueSafe(PaintEnabled.Value);
+            w.WriteValueSafe(PaintSecondsToFull.Value);
+            w.WriteValueSafe(PaintVisibleSeconds.Value);
             net.CustomMessagingManager.SendNamedMessage(SettingsMsg, sender, w, NetworkDelivery.Reliable);
         }
 
@@ -629,11 +628,10 @@ namespace BarberAdjusted
             ClaySurgeonAI b = FindBarber(id);
             if (b == null) return;
             StartOfRound sor = StartOfRound.Instance;
-            PlayerControllerB sp;
             // The sender's network client id is mapped to a player slot, so the host can check
             // that player's position.
             if (sor == null || !sor.ClientPlayerList.TryGetValue(sender, out int idx)) return;
-            sp = sor.allPlayerScripts[idx];
+            PlayerControllerB sp = sor.allPlayerScripts[idx];
             if (sp == null || sp.isPlayerDead) return;
             // This limit is looser than the 7 m ray the spraying client casts.
             if (Vector3.Distance(sp.transform.position, b.transform.position) > 12f) return;   // generous: client distance already checked
