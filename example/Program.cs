@@ -22,12 +22,7 @@ round.collidersAndRoomMaskAndDefault = 1;   // the default layer; players stand 
 round.allPlayerScripts = new PlayerControllerB[4];
 for (int i = 0; i < 4; i++)
 {
-    var body = new GameObject("Player" + i) { layer = 3 };
-    round.allPlayerScripts[i] = body.AddComponent<PlayerControllerB>();
-    body.AddComponent<Collider>();
-    round.allPlayerScripts[i].gameplayCamera = new GameObject("Camera").AddComponent<Camera>();
-    round.allPlayerScripts[i].gameplayCamera.transform.SetParent(body.transform, false);
-    round.allPlayerScripts[i].gameplayCamera.transform.localPosition = new Vector3(0f, 0.3f, 0f);
+    round.allPlayerScripts[i] = Scene.Player("Player" + i);
     round.ClientPlayerList[(ulong)i] = i;
 }
 var net = new GameObject("NetworkManager").AddComponent<NetworkManager>();
@@ -61,15 +56,7 @@ while ((line = Console.ReadLine()) != null)
             case "barber":
             {
                 ulong id = ulong.Parse(w[1]);
-                Vector3 at = new Vector3(F(w[2]), 0f, F(w[3]));
-                var body = new GameObject("Barber" + id);
-                body.transform.position = at;
-                var no = body.AddComponent<NetworkObject>();
-                no.NetworkObjectId = id;
-                var b = barbers[id] = body.AddComponent<ClaySurgeonAI>();
-                body.AddComponent<Collider>().isTrigger = true;
-                body.AddComponent<EnemyAICollisionDetect>().mainScript = b;
-                net.SpawnManager.SpawnedObjects[id] = no;
+                barbers[id] = Scene.Barber(id, new Vector3(F(w[2]), 0f, F(w[3])), net);
                 break;
             }
             case "player":
@@ -112,7 +99,7 @@ while ((line = Console.ReadLine()) != null)
             {
                 ClaySurgeonAI b = Barber(w[1]);
                 Material m = b.thisMaterial;
-                AudioSource warn = Array.Find(UnityEngine.Object.FindObjectsOfType<AudioSource>(), a => a.transform.parent == b.transform);
+                AudioSource warn = Scene.WarningSource(b);
                 Console.WriteLine($"Barber {w[1]}: colour {m.GetColor("_BaseColor")}, " +
                     (m.GetTexture("_BaseColorMap") == Texture2D.whiteTexture ? "flat paint" : "own texture") +
                     $", alpha cut-off {m.GetFloat("_AlphaCutoff"):0.00}; warning " +

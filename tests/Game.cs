@@ -33,24 +33,13 @@ namespace BarberAdjusted.Tests
             Round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
             new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
             Round.collidersAndRoomMaskAndDefault = 1;
-            Round.allPlayerScripts = new[] { Local = Player(), Other = Player() };
+            Round.allPlayerScripts = new[] { Local = Scene.Player("Player0"), Other = Scene.Player("Player1") };
             Round.ClientPlayerList[0] = 0;
             Round.ClientPlayerList[1] = 1;
             Local.ConnectClientToPlayerObject();
             Can = new GameObject("SprayCan").AddComponent<SprayPaintItem>();
             Can.particleMats = new[] { new Material(new Shader("Particles")) };
             Can.playerHeldBy = Local;
-        }
-
-        private static PlayerControllerB Player()
-        {
-            var body = new GameObject("Player") { layer = 3 };
-            var player = body.AddComponent<PlayerControllerB>();
-            body.AddComponent<Collider>();
-            player.gameplayCamera = new GameObject("Camera").AddComponent<Camera>();
-            player.gameplayCamera.transform.SetParent(body.transform, false);
-            player.gameplayCamera.transform.localPosition = new Vector3(0f, 0.3f, 0f);
-            return player;
         }
 
         internal static string Capture(Action action)
@@ -70,14 +59,7 @@ namespace BarberAdjusted.Tests
             Time.time += 10f;
             Local.transform.position = new Vector3(lane, 0f, 0f);
             Local.isPlayerDead = false;
-            var body = new GameObject("Barber");
-            body.transform.position = new Vector3(lane, 0f, z);
-            var no = body.AddComponent<NetworkObject>();
-            no.NetworkObjectId = ++nextId;
-            var b = body.AddComponent<ClaySurgeonAI>();
-            body.AddComponent<Collider>().isTrigger = true;
-            body.AddComponent<EnemyAICollisionDetect>().mainScript = b;
-            if (net != null) net.SpawnManager.SpawnedObjects[no.NetworkObjectId] = no;
+            var b = Scene.Barber(++nextId, new Vector3(lane, 0f, z), net);
             Update(b);
             return b;
         }

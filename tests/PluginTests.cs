@@ -82,7 +82,7 @@ namespace BarberAdjusted.Tests
             b.DanceBeat();
             Game.Step(after);
             Game.Update(b);
-            return Array.Find(UnityEngine.Object.FindObjectsOfType<AudioSource>(), a => a.transform.parent == b.transform);
+            return Scene.WarningSource(b);
         }
 
         [Fact]
